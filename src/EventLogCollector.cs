@@ -63,6 +63,7 @@ namespace Torritix.TechHub.Plugins
             }
         }
 
+        private readonly IAgent _agent;
         private readonly IEventLogGetterCreator _getterCreator;
         private readonly DateTimePersistentStore _dateTimePersistentStore;
         private const string LastCollectingTimeKeyPostfix = "LastCollectingTime";
@@ -74,6 +75,7 @@ namespace Torritix.TechHub.Plugins
         /// <param name="agent">the agent instance</param>
         public EventLogCollector(IAgent agent) : base(LogId)
         {
+            _agent = agent;
             _getterCreator = new EventLogGetterCreator(_log);
             _dateTimePersistentStore = new DateTimePersistentStore(_log, new PersistentStore(_log));
             _bsodRetriever = new BsodRetriever(_log);
