@@ -150,7 +150,7 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public async Task CollectsUptimeAfterEachResumeAndStopsPromptly()
+    public async Task CollectsUptimeAfterPowerResumeAndResumeNoticeAndStopsPromptly()
     {
         Environment.SetEnvironmentVariable("AUDITPOL_PROCESS_CREATION", "Success and Failure");
         var lastActive = Ago(2);
@@ -163,8 +163,9 @@ public class JobTests : PluginTest
         Assert.True(await changed.WaitAsync(TimeSpan.FromSeconds(10)));
         var first = Assert.Single(Collect<OperatingSystemUptimeInfo>());
         Write("Security", Event("Microsoft-Windows-Security-Auditing", 4688, DateTime.UtcNow));
-        Notifications.Deliver(new PowerModeChangedEvent { Mode = PowerModeChangedEvent.PowerMode.PBT_APMRESUMEAUTOMATIC });
-        Assert.True(await changed.WaitAsync(TimeSpan.FromSeconds(10)));
+        // A resume notice reaches the plug-in after the 20-second delay it asks for.
+        Notifications.Deliver(new SuspendResumeNotificationEvent { Type = SuspendResumeNotificationEvent.SuspendResumeType.PBT_APMRESUMEAUTOMATIC });
+        Assert.True(await changed.WaitAsync(TimeSpan.FromSeconds(30)));
         var second = Assert.Single(Collect<OperatingSystemUptimeInfo>());
         await Task.Run(Plugin.OnStop).WaitAsync(TimeSpan.FromSeconds(5));
 
