@@ -88,9 +88,8 @@ namespace Torritix.TechHub.Common.Utilities.Helpers
                 var value = Regex.Match(line, "^\"((?:[^\"\\\\]|\\\\.)*)\"=(?:\"((?:[^\"\\\\]|\\\\.)*)\"|dword:([0-9a-fA-F]{1,8}))$");
                 if (values != null && value.Success)
                 {
-                    values[Regex.Unescape(value.Groups[1].Value)] = value.Groups[3].Success
-                        ? Convert.ToInt32(value.Groups[3].Value, 16)
-                        : Regex.Replace(value.Groups[2].Value, @"\\(.)", "$1");
+                    string Unescape(Group text) => Regex.Replace(text.Value, @"\\(.)", "$1");
+                    values[Unescape(value.Groups[1])] = value.Groups[3].Success ? Convert.ToInt32(value.Groups[3].Value, 16) : Unescape(value.Groups[2]);
                 }
             }
 
