@@ -79,12 +79,12 @@ namespace System.Diagnostics.Eventing.Reader
             var records = new List<EventRecord>();
             foreach (var select in XElement.Parse(query.Query).Elements("Query"))
             {
-                var filters = select.Elements().Select(f => (Path: (string)f.Attribute("Path") ?? (string)select.Attribute("Path") ?? query.Path, Filter: f)).ToList();
-                foreach (var path in filters.Where(f => f.Filter.Name == "Select").Select(f => f.Path).Distinct())
+                var filters = select.Elements().Select(f => (Path: (string)f.Attribute("Path") ?? (string)select.Attribute("Path") ?? query.Path, Kind: f.Name.LocalName, XPath: Compile(f.Value))).ToList();
+                foreach (var path in filters.Where(f => f.Kind == "Select").Select(f => f.Path).Distinct())
                 {
                     foreach (var document in ReadChannel(path))
                     {
-                        bool Matches(string kind) => filters.Any(f => f.Path == path && f.Filter.Name == kind && IsMatch(document, f.Filter.Value));
+                        bool Matches(string kind) => filters.Any(f => f.Path == path && f.Kind == kind && document.CreateNavigator().Select(f.XPath).MoveNext());
                         if (Matches("Select") && !Matches("Suppress")) records.Add(new EventRecord(document.Root));
                     }
                 }
@@ -120,11 +120,11 @@ namespace System.Diagnostics.Eventing.Reader
             return events.Elements("Event").Select(e => new XDocument(e)).ToList();
         }
 
-        private static bool IsMatch(XDocument document, string xpath)
+        private static XPathExpression Compile(string xpath)
         {
             var expression = XPathExpression.Compile(xpath);
             expression.SetContext(new QueryContext());
-            return document.CreateNavigator().Select(expression).MoveNext();
+            return expression;
         }
 
         /// <summary>Gives the event XPath its function timediff(@SystemTime): milliseconds from that time to now.</summary>
