@@ -89,6 +89,7 @@ namespace Torritix.TechHub.Plugins.EventLog.Utilities
                 return new BsodEvent
                 {
                     DumpFilePath = dumpFilePath,
+                    EventTime = bugCheckTime,
                     BugCheckTime = bugCheckTime,
                     BugCheckCode = code,
                     BugCheckParam1 = parameters[0],

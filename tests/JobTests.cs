@@ -60,7 +60,7 @@ public class JobTests : PluginTest
         var bsods = Collect<BsodEvent>();
 
         Assert.Equal(2, bsods.Count);
-        Assert.Equal((0x9fU, 0x1000UL, "Small memory dump"), (bsods[0].BugCheckCode, bsods[0].BugCheckParam1, bsods[0].KernelModeCrashDumpSetting));
+        Assert.Equal((0x9fU, 0x1000UL, "Small memory dump", bsods[0].BugCheckTime), (bsods[0].BugCheckCode, bsods[0].BugCheckParam1, bsods[0].KernelModeCrashDumpSetting, bsods[0].EventTime));
         Assert.Equal("0x0000009f (0x0000000000001000, 0x0000000000001001, 0x0000000000001002, 0x0000000000001003)", bsods[0].BugCheckString);
         Assert.Equal((0x1aU, 0x41790UL, "/missing/MEMORY.DMP", null), (bsods[1].BugCheckCode, bsods[1].BugCheckParam1, bsods[1].DumpFilePath, bsods[1].KernelModeCrashDumpSetting));
         Assert.Equal((second, "report-2", "Microsoft-Windows-WER-SystemErrorReporting 1001"), (bsods[1].BugCheckTime.ToDateTime(), bsods[1].BugCheckReportID, bsods[1].BugCheckDescription));
