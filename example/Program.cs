@@ -18,6 +18,7 @@ Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environm
 var datatypes = new List<string>();
 var itemId = ItemId.All;
 var resume = false;
+var refused = false;
 for (var i = 0; i < args.Length; i++)
 {
     if (args[i] == "--item" && i + 1 < args.Length) itemId = new ItemId(args[++i]);
@@ -44,11 +45,19 @@ try
             Console.Error.WriteLine("no value-changed notice within 45 seconds");
         }
 
-        var items = plugin.Collect(new DatatypeId(datatype), itemId, CancellationToken.None).ToList();
-        var descriptor = DatatypesReflection.Descriptor.MessageTypes.First(m => m.Name == datatype);
-        foreach (var item in items)
+        try
         {
-            Console.WriteLine($"{item.ItemId} {JsonFormatter.Default.Format(descriptor.Parser.ParseFrom(item.SerializedBlob))}");
+            var items = plugin.Collect(new DatatypeId(datatype), itemId, CancellationToken.None).ToList();
+            var descriptor = DatatypesReflection.Descriptor.MessageTypes.First(m => m.Name == datatype);
+            foreach (var item in items)
+            {
+                Console.WriteLine($"{item.ItemId} {JsonFormatter.Default.Format(descriptor.Parser.ParseFrom(item.SerializedBlob))}");
+            }
+        }
+        catch (Exception e)
+        {
+            Console.Error.WriteLine($"{datatype}: {e.Message}");
+            refused = true;
         }
     }
 }
@@ -56,3 +65,5 @@ finally
 {
     plugin.OnStop();
 }
+
+return refused ? 1 : 0;
