@@ -221,7 +221,7 @@ namespace Torritix.TechHub.Plugins
         {
             try
             {
-                Icon? icon = Icon.ExtractAssociatedIcon(filename);
+                using Icon? icon = Icon.ExtractAssociatedIcon(filename);
                 if (icon == null)
                 {
                     _log.Warning("Icon.ExtractAssociatedIcon returns null result for extracting " + filename);

@@ -303,9 +303,7 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
 
             result.DiagnosticsName = eventRecord.Properties[2]?.Value?.ToString();
             result.DiagnosticsFriendlyName = eventRecord.Properties[4]?.Value?.ToString();
-            // Unlike the neighbouring properties, this one is dereferenced without null checks. A
-            // null value throws NullReferenceException.
-            result.DiagnosticsVersion = eventRecord.Properties[6].Value.ToString();
+            result.DiagnosticsVersion = eventRecord.Properties[6]?.Value?.ToString();
             if (GetPropertiesContext (eventRecord.Properties[7]?.Value?.ToString(), out var temp7))
             {
                 result.TotalTimeInMs = Convert.ToUInt64(temp7);

@@ -198,9 +198,9 @@ public partial class EventLogCollector
             try
             {
                 var collectResult = CollectDataHelper<OperatingSystemUptimeInfo, OSUptimeInfoHandler>(handler, _defaultOSUptimeItemId, cancelToken);
-                // The watermark advances only after a collection succeeds. An exception is
-                // swallowed and leaves it unchanged, so the next signal retries the same window.
-                SetLastCollectingTimeByEvent(nameof(OperatingSystemUptimeInfo), DateTime.UtcNow);
+                // The watermark advances, to this run's start, only after a collection succeeds. An
+                // exception is logged and leaves it unchanged, so the next signal retries the same window.
+                SetLastCollectingTimeByEvent(nameof(OperatingSystemUptimeInfo), CollectionProcessStartTime);
 
                 _retrievingInterval = _phaseTwoRetrievingInterval;
 
@@ -213,8 +213,9 @@ public partial class EventLogCollector
                 // finds the data.
                 OnDatatypeValueChanged(new DatatypeValueChangedArg(CollectionProcessStartTime, _suspendResumeDatatypeId, _defaultOSUptimeItemId));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _log.Error("failed to collect OS uptime data").Debug(ex);
             }
         }
     }

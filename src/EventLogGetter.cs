@@ -73,6 +73,7 @@ namespace Torritix.TechHub.Plugins
                     items.Add(new KeyValuePair<ItemId, (T,DateTimeOffset)>(new ItemId($"{handler.EventType}_{handler.EventIndex}"), (item, transactionDatetime)));
                 }
 
+                eventRecord.Dispose();
                 eventRecord = _eventReader.ReadEvent();
             }
 

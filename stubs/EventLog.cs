@@ -34,7 +34,7 @@ namespace System.Diagnostics.Eventing.Reader
         public object Value { get; } = value;
     }
 
-    public class EventRecord
+    public class EventRecord : IDisposable
     {
         private readonly string _description;
 
@@ -48,7 +48,8 @@ namespace System.Diagnostics.Eventing.Reader
             TimeCreated = EventLogReader.ParseTime((string)system.Element("TimeCreated")?.Attribute("SystemTime"))?.ToLocalTime();
             _description = (string)e.Element("RenderingInfo")?.Element("Message");
             var data = e.Element("EventData")?.Elements("Data") ?? e.Element("UserData")?.Descendants().Where(d => !d.HasElements) ?? [];
-            Properties = data.Select(d => new EventProperty(TypeValue(d.Value))).ToList();
+            // An empty element (<Data/>) is a property with no value.
+            Properties = data.Select(d => new EventProperty(d.IsEmpty ? null : TypeValue(d.Value))).ToList();
         }
 
         public int Id { get; }
@@ -59,6 +60,9 @@ namespace System.Diagnostics.Eventing.Reader
         public IList<EventProperty> Properties { get; }
 
         public string FormatDescription() => _description;
+
+        /// <summary>A record read from a file holds no handle, so there is nothing to release.</summary>
+        public void Dispose() { }
 
         /// <summary>Types a value as Windows does: hex numbers, booleans and times, else the text.</summary>
         private static object TypeValue(string text)

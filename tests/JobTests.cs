@@ -40,9 +40,14 @@ public class JobTests : PluginTest
     {
         var (start, data) = (Ago(20), Enumerable.Repeat("7", 44).ToArray());
         (data[1], data[5], data[25]) = (start.ToString("o"), "61000", "true");
-        Write("Microsoft-Windows-Diagnostics-Performance/Operational", Event("Microsoft-Windows-Diagnostics-Performance", 100, Ago(5), data));
+        var app = Enumerable.Repeat("7", 15).ToArray();
+        (app[0], app[6]) = (start.ToString("o"), null); // a slow start whose version has no value
+        Write("Microsoft-Windows-Diagnostics-Performance/Operational", Event("Microsoft-Windows-Diagnostics-Performance", 100, Ago(5), data), Event("Microsoft-Windows-Diagnostics-Performance", 101, Ago(4), app));
 
-        var boot = Assert.Single(Collect<DiagnosticPerformanceEvent>());
+        var events = Collect<DiagnosticPerformanceEvent>();
+        var boot = events[0];
+
+        Assert.Equal((101, "7", null), (events[^1].EventID, events[^1].DiagnosticsName, events[^1].DiagnosticsVersion));
 
         Assert.Equal(100, boot.EventID);
         Assert.Equal(61000UL, boot.DurationInMs);

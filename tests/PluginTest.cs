@@ -38,7 +38,7 @@ public abstract class PluginTest : IDisposable
     protected static string Event(string provider, int id, DateTime time, params string[] data) =>
         $"<Event xmlns='http://schemas.microsoft.com/win/2004/08/events/event'><System><Provider Name='{provider}'/><EventID>{id}</EventID>" +
         $"<Level>2</Level><TimeCreated SystemTime='{time:o}'/><EventRecordID>{id}</EventRecordID></System>" +
-        $"<EventData>{string.Concat(data.Select(d => $"<Data>{d}</Data>"))}</EventData><RenderingInfo><Message>{provider} {id}</Message></RenderingInfo></Event>\n";
+        $"<EventData>{string.Concat(data.Select(d => d == null ? "<Data/>" : $"<Data>{d}</Data>"))}</EventData><RenderingInfo><Message>{provider} {id}</Message></RenderingInfo></Event>\n";
 
     protected void Write(string channel, params string[] events) =>
         File.AppendAllText(Path.Combine(Dir, channel.Replace("/", "%4") + ".xml"), string.Concat(events));
