@@ -45,9 +45,10 @@ public class JobTests : PluginTest
         Write("Microsoft-Windows-Diagnostics-Performance/Operational", Event("Microsoft-Windows-Diagnostics-Performance", 100, Ago(5), data), Event("Microsoft-Windows-Diagnostics-Performance", 101, Ago(4), app));
 
         var events = Collect<DiagnosticPerformanceEvent>();
-        var boot = events[0];
 
-        Assert.Equal((101, "7", null), (events[^1].EventID, events[^1].DiagnosticsName, events[^1].DiagnosticsVersion));
+        Assert.Equal(2, events.Count);
+        var boot = events[0];
+        Assert.Equal((101, "7", null), (events[1].EventID, events[1].DiagnosticsName, events[1].DiagnosticsVersion));
 
         Assert.Equal(100, boot.EventID);
         Assert.Equal(61000UL, boot.DurationInMs);
