@@ -123,7 +123,7 @@ namespace Torritix.TechHub.Plugins
             if (eventRecord.Level != null)
             {
                 // Levels missing from the table leave Severity unset.
-                if (ServerityLUT.TryGetValue(eventRecord.Level.Value, out var value))
+                if (SeverityLUT.TryGetValue(eventRecord.Level.Value, out var value))
                 {
                     result.Severity = value;
                 }

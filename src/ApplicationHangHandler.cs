@@ -129,7 +129,7 @@ namespace Torritix.TechHub.Plugins
             if (eventRecord.Level.HasValue)
             {
                 // Levels missing from the table leave Severity unset.
-                if (ServerityLUT.TryGetValue(eventRecord.Level.Value, out var value))
+                if (SeverityLUT.TryGetValue(eventRecord.Level.Value, out var value))
                 {
                     result.Severity = value;
                 }

@@ -63,7 +63,7 @@ namespace Torritix.TechHub.Plugins
             {
                 EventTime = eventTime,
                 OriginalRecordId = eventRecord.RecordId,
-                Severity = eventRecord.Level is { } level && ServerityLUT.TryGetValue(level, out var severity) ? severity : default,
+                Severity = eventRecord.Level is { } level && SeverityLUT.TryGetValue(level, out var severity) ? severity : default,
                 BugCheckString = bugCheckString,
                 BugCheckCode = hexValues.Length > 0 ? Convert.ToUInt32(hexValues[0], 16) : null,
                 BugCheckParam1 = Parameter(1),

@@ -34,7 +34,7 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
                 (int)DiagnosticPerformanceEventId.ServiceSlowDownStartUp,
                 (int)DiagnosticPerformanceEventId.AppMachinePolicySlowDownStartUp,
                 (int)DiagnosticPerformanceEventId.AppPolicySlowDownStartUp,
-                (int)DiagnosticPerformanceEventId.DevicenInitializationSlowDownStartUp,
+                (int)DiagnosticPerformanceEventId.DeviceInitializationSlowDownStartUp,
                 (int)DiagnosticPerformanceEventId.SessionInitializationSlowDownStartUp,
                 (int)DiagnosticPerformanceEventId.WindowsShutDown,
                 (int)DiagnosticPerformanceEventId.ServiceDelayShutDown
@@ -73,7 +73,7 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
         public const int ServiceSlowDownStartUp = 103;
         public const int AppMachinePolicySlowDownStartUp = 107;
         public const int AppPolicySlowDownStartUp = 108;
-        public const int DevicenInitializationSlowDownStartUp = 109;
+        public const int DeviceInitializationSlowDownStartUp = 109;
         public const int SessionInitializationSlowDownStartUp = 110;
         public const int WindowsShutDown = 200;
         public const int ServiceDelayShutDown = 203;
@@ -112,7 +112,7 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
                 return new EventID_107_108_110_Filler("Application of machine policy caused a slow down in the system start up process", _log).Filler(eventRecord);
             case (int)DiagnosticPerformanceEventId.AppPolicySlowDownStartUp:
                 return new EventID_107_108_110_Filler("The application of user policy caused a slow down in the system startup process.", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.DevicenInitializationSlowDownStartUp:
+            case (int)DiagnosticPerformanceEventId.DeviceInitializationSlowDownStartUp:
                 return new EventID_101_102_103_109_203_Filler("This device took longer to initialize, resulting in a performance degradation in the system start up process.", _log).Filler(eventRecord);
             case (int)DiagnosticPerformanceEventId.SessionInitializationSlowDownStartUp:
                 return new EventID_107_108_110_Filler("Session manager initialization caused a slow down in the startup process.", _log).Filler(eventRecord);
@@ -155,7 +155,7 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
             if (eventRecord.Level != null)
             {
                 // Levels outside 0–5 leave Severity at its protobuf default instead of failing.
-                if(ServerityLUT.TryGetValue(eventRecord.Level.Value, out var severity))
+                if(SeverityLUT.TryGetValue(eventRecord.Level.Value, out var severity))
                 {
                     result.Severity = severity;
                 }

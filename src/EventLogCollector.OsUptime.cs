@@ -28,7 +28,7 @@ public partial class EventLogCollector
     {
         InitializeSuspendResume();
         // Both tasks are started without awaiting; they handle their own errors and stop through
-        // _cancallation.
+        // _cancellation.
         UpdateProcessCreationAuditStateAsync();
         PeriodicRetrievingTriggerAsync();
         _retrieveThread = new Thread(RetrieveOsUptimeInfoInBackground)
@@ -49,7 +49,7 @@ public partial class EventLogCollector
         {
             // Cancel first, then Set, so the thread wakes, sees the cancellation and exits;
             // otherwise Join would block forever on WaitOne.
-            _cancallation.Cancel();
+            _cancellation.Cancel();
             _signal.Set();
             _retrieveThread.Join();
 
@@ -177,8 +177,8 @@ public partial class EventLogCollector
     /// </summary>
     private void RetrieveOsUptimeInfoInBackground()
     {
-        OSUptimeInfoHandler handler = new OSUptimeInfoHandler(_log, _dateTimePersistentStore, _signal, _cancallation.Token);
-        var cancelToken = _cancallation.Token;
+        OSUptimeInfoHandler handler = new OSUptimeInfoHandler(_log, _dateTimePersistentStore, _signal, _cancellation.Token);
+        var cancelToken = _cancellation.Token;
 
         while (!cancelToken.IsCancellationRequested)
         {
@@ -234,7 +234,7 @@ public partial class EventLogCollector
     private DateTime _collectionProcessStartUtcTime;
     private bool? _isProcessCreationEnabled = null;
     private readonly Queue<List<CollectionDatatypeItem<OperatingSystemUptimeInfo>>> _queuedCollectionData = new Queue<List<CollectionDatatypeItem<OperatingSystemUptimeInfo>>>();
-    private readonly CancellationTokenSource _cancallation = new CancellationTokenSource();
+    private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
     private readonly ItemId _defaultOSUptimeItemId = new("OperatingSystemUptimeInfo_0");
     private readonly DatatypeId _suspendResumeDatatypeId = ((DatatypeMetadata<CollectionDatatypeMetadata>)new OperatingSystemUptimeInfo().Metadata).DatatypeId;
 }

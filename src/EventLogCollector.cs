@@ -246,7 +246,7 @@ namespace Torritix.TechHub.Plugins
         /// <param name="cancellationToken">A token to stop this work if needed</param>
         /// <returns>The collected OS boot info.</returns>
         [CollectionMethod]
-        private List<CollectionDatatypeItem<OsBootInfo>> CollectOSUptimeData(ItemId itemId, CancellationToken cancellationToken)
+        private List<CollectionDatatypeItem<OsBootInfo>> CollectOsBootData(ItemId itemId, CancellationToken cancellationToken)
         {
             var result = CollectDataHelper<OsBootInfo, OsBootInfoHandler>(new OsBootInfoHandler(_log, GetLastCollectingTimeByEvent(nameof(OsBootInfo)), _dateTimePersistentStore), itemId, cancellationToken);
             SetLastCollectingTimeByEvent(nameof(OsBootInfo), DateTime.UtcNow);
@@ -352,7 +352,7 @@ namespace Torritix.TechHub.Plugins
                     // Uses the same at-or-before, within-30-seconds rule as the small dumps, so a
                     // leftover dump file from an older crash is not credited to this one.
                     var bigDumpDeviation = fileInfo.Exists ? (fileInfo.LastWriteTimeUtc.Subtract(bsodTimeStamp)).TotalMilliseconds : double.MinValue;
-                    var bigDumpFielExists = fileInfo.Exists && (bigDumpDeviation <= 0 && Math.Abs(bigDumpDeviation) <= ThirtySecondsInMs);
+                    var bigDumpFileMatches = fileInfo.Exists && (bigDumpDeviation <= 0 && Math.Abs(bigDumpDeviation) <= ThirtySecondsInMs);
 
                     // If not found a small memory dump, but we have MEMORY.DMP file with close time stamp (30 sec) then use MEMORY.DMP file path
                     if (!File.Exists(smallDumpPath))
@@ -367,7 +367,7 @@ namespace Torritix.TechHub.Plugins
                         }
                         else 
                         {
-                            if (!bigDumpFielExists)
+                            if (!bigDumpFileMatches)
                             {
                                 _log.Error($"{nameof(CollectBsodData)}: {specific.DumpFilePath} doesn't belong to this BSOD");
                                 collectionResult.Add(new CollectionDatatypeItem<BsodEvent>(specific, reportItemId, DateTimeOffset.UtcNow));
@@ -377,7 +377,7 @@ namespace Torritix.TechHub.Plugins
                     }
                     else if (!smallDumpPath.Equals(specific.DumpFilePath, StringComparison.OrdinalIgnoreCase))
                     {
-                        if (!fileInfo.Exists || !bigDumpFielExists)
+                        if (!fileInfo.Exists || !bigDumpFileMatches)
                         {
                             specific.DumpFilePath = smallDumpPath;
                         }
@@ -491,7 +491,7 @@ namespace Torritix.TechHub.Plugins
         private async Task UpdateProcessCreationAuditStateAsync()
         {
             var processRunner = new ProcessRunner(Environment.SystemDirectory);
-            var cancellationToken = _cancallation.Token;
+            var cancellationToken = _cancellation.Token;
             var output = new StringBuilder();
 
             // This plugin is compatible with older windows, and their audit.exe (auditpol.exe) versions may vary.
@@ -531,10 +531,10 @@ namespace Torritix.TechHub.Plugins
                 // Signalling starts 30 seconds after startup, every 30 seconds for the first 15
                 // minutes and then every 60 minutes. A successful collection in the polling thread
                 // also switches to the 60-minute interval early.
-                await Task.Delay(_initialRetrievingDelay, _cancallation.Token);
+                await Task.Delay(_initialRetrievingDelay, _cancellation.Token);
                 var start = DateTime.Now;
 
-                while (!_cancallation.Token.IsCancellationRequested)
+                while (!_cancellation.Token.IsCancellationRequested)
                 {
                     _signal.Set();
 
@@ -545,7 +545,7 @@ namespace Torritix.TechHub.Plugins
                         _retrievingInterval = _phaseTwoRetrievingInterval;
                     }
 
-                    await Task.Delay(_retrievingInterval, _cancallation.Token);
+                    await Task.Delay(_retrievingInterval, _cancellation.Token);
                 }
             }
             catch (TaskCanceledException)

@@ -99,7 +99,7 @@ public abstract class EventLogHandler<T> where T : class, IMessage<T>
     /// <summary>
     /// Keys are the standard event level byte values, 0–5.
     /// </summary>
-    public static readonly IReadOnlyDictionary<byte, EventSeverityLevel> ServerityLUT = new Dictionary<byte, EventSeverityLevel>{
+    public static readonly IReadOnlyDictionary<byte, EventSeverityLevel> SeverityLUT = new Dictionary<byte, EventSeverityLevel>{
         {0, EventSeverityLevel.SeverityLogAlways}, //LogAlways
         {1, EventSeverityLevel.SeverityCritical}, //Critical
         {2, EventSeverityLevel.SeverityError}, //Error

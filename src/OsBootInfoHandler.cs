@@ -65,7 +65,7 @@ namespace Torritix.TechHub.Plugins
             {
                 EventTime = Timestamp.FromDateTime(eventRecord.TimeCreated.GetValueOrDefault().ToUniversalTime()),
                 OriginalRecordId = eventRecord.RecordId,
-                Severity = eventRecord.Level is { } level && ServerityLUT.TryGetValue(level, out var severity) ? severity : default,
+                Severity = eventRecord.Level is { } level && SeverityLUT.TryGetValue(level, out var severity) ? severity : default,
                 BootTime = Timestamp.FromDateTime(bootTime),
                 OsVersion = string.Join(".", eventRecord.Properties.Take(4).Select(p => p?.Value?.ToString())),
                 BootMode = Convert.ToUInt32(eventRecord.Properties[5]?.Value?.ToString())

@@ -56,7 +56,7 @@ namespace Torritix.TechHub.Plugins
             {
                 EventTime = Timestamp.FromDateTime(eventTime),
                 OriginalRecordId = eventRecord.RecordId,
-                Severity = eventRecord.Level is { } level && ServerityLUT.TryGetValue(level, out var severity) ? severity : default,
+                Severity = eventRecord.Level is { } level && SeverityLUT.TryGetValue(level, out var severity) ? severity : default,
                 ProcessName = eventRecord.Properties[0]?.Value?.ToString(),
                 Reason = eventRecord.Properties[2]?.Value?.ToString(),
                 ReasonCode = eventRecord.Properties[3]?.Value?.ToString(),

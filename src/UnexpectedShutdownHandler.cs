@@ -52,7 +52,7 @@ namespace Torritix.TechHub.Plugins
             {
                 EventTime = Timestamp.FromDateTime(eventRecord.TimeCreated.GetValueOrDefault().ToUniversalTime()),
                 OriginalRecordId = eventRecord.RecordId,
-                Severity = eventRecord.Level is { } level && ServerityLUT.TryGetValue(level, out var severity) ? severity : default,
+                Severity = eventRecord.Level is { } level && SeverityLUT.TryGetValue(level, out var severity) ? severity : default,
                 BugCheckCode = Convert.ToUInt32(eventRecord.Properties[0]?.Value?.ToString()),
                 BugCheckParam1 = Convert.ToUInt64(eventRecord.Properties[1]?.Value?.ToString()),
                 BugCheckParam2 = Convert.ToUInt64(eventRecord.Properties[2]?.Value?.ToString()),

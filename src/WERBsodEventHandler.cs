@@ -53,7 +53,7 @@ namespace Torritix.TechHub.Plugins
             {
                 EventTime = Timestamp.FromDateTime(eventRecord.TimeCreated.GetValueOrDefault().ToUniversalTime()),
                 OriginalRecordId = eventRecord.RecordId,
-                Severity = eventRecord.Level is { } level && ServerityLUT.TryGetValue(level, out var severity) ? severity : default,
+                Severity = eventRecord.Level is { } level && SeverityLUT.TryGetValue(level, out var severity) ? severity : default,
                 FaultBucket = eventRecord.Properties[0]?.Value?.ToString(),
                 EventName = eventRecord.Properties[2]?.Value?.ToString(),
                 OsVersion = eventRecord.Properties[5]?.Value?.ToString(),

@@ -52,7 +52,7 @@ namespace Torritix.TechHub.Plugins
             {
                 EventTime = Timestamp.FromDateTime(eventRecord.TimeCreated.GetValueOrDefault().ToUniversalTime()),
                 OriginalRecordId = eventRecord.RecordId,
-                Severity = eventRecord.Level is { } level && ServerityLUT.TryGetValue(level, out var severity) ? severity : default,
+                Severity = eventRecord.Level is { } level && SeverityLUT.TryGetValue(level, out var severity) ? severity : default,
                 InterfaceDescription = eventRecord.Properties[1]?.Value?.ToString(),
                 ConnectionMode = eventRecord.Properties[2]?.Value?.ToString(),
                 ProfileName = eventRecord.Properties[3]?.Value?.ToString(),

@@ -54,7 +54,7 @@ namespace Torritix.TechHub.Plugins
             {
                 EventTime = Timestamp.FromDateTime(eventRecord.TimeCreated.GetValueOrDefault().ToUniversalTime()),
                 OriginalRecordId = eventRecord.RecordId,
-                Severity = eventRecord.Level is { } level && ServerityLUT.TryGetValue(level, out var severity) ? severity : default,
+                Severity = eventRecord.Level is { } level && SeverityLUT.TryGetValue(level, out var severity) ? severity : default,
                 EventID = eventRecord.Id,
                 Succeeded = eventRecord.Id == SecuritySucceededEventId,
                 InterfaceDescription = eventRecord.Properties[0]?.Value?.ToString(),
