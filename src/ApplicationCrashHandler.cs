@@ -90,7 +90,7 @@ namespace Torritix.TechHub.Plugins
                 if (input is string || input == null)
                     return (string?)input;
 
-                return Convert.ToString((long)Convert.ChangeType(input, typeof(long)), 16);
+                return Convert.ToString(Convert.ToInt64(input), 16);
             };
 
             if (!IsValid(eventRecord))

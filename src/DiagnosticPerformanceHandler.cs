@@ -26,20 +26,19 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
             // A new array is built on every read. IsValid and GetSearchString both read this list,
             // so an ID added here but not handled in ParseEvent is queried and then rejected by
             // the default branch.
-            int[] diagnosticPerformanceEventIds =
+            return
             [
-                (int)DiagnosticPerformanceEventId.WindowsStartUp,
-                (int)DiagnosticPerformanceEventId.AppSlowDownStartUp,
-                (int)DiagnosticPerformanceEventId.DriverSlowDownStartUp,
-                (int)DiagnosticPerformanceEventId.ServiceSlowDownStartUp,
-                (int)DiagnosticPerformanceEventId.AppMachinePolicySlowDownStartUp,
-                (int)DiagnosticPerformanceEventId.AppPolicySlowDownStartUp,
-                (int)DiagnosticPerformanceEventId.DeviceInitializationSlowDownStartUp,
-                (int)DiagnosticPerformanceEventId.SessionInitializationSlowDownStartUp,
-                (int)DiagnosticPerformanceEventId.WindowsShutDown,
-                (int)DiagnosticPerformanceEventId.ServiceDelayShutDown
+                DiagnosticPerformanceEventId.WindowsStartUp,
+                DiagnosticPerformanceEventId.AppSlowDownStartUp,
+                DiagnosticPerformanceEventId.DriverSlowDownStartUp,
+                DiagnosticPerformanceEventId.ServiceSlowDownStartUp,
+                DiagnosticPerformanceEventId.AppMachinePolicySlowDownStartUp,
+                DiagnosticPerformanceEventId.AppPolicySlowDownStartUp,
+                DiagnosticPerformanceEventId.DeviceInitializationSlowDownStartUp,
+                DiagnosticPerformanceEventId.SessionInitializationSlowDownStartUp,
+                DiagnosticPerformanceEventId.WindowsShutDown,
+                DiagnosticPerformanceEventId.ServiceDelayShutDown
             ];
-            return diagnosticPerformanceEventIds;
         }
     }
 
@@ -100,25 +99,25 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
         }
         switch (eventRecord.Id)
         {
-            case (int)DiagnosticPerformanceEventId.WindowsStartUp:
+            case DiagnosticPerformanceEventId.WindowsStartUp:
                 return new EventID_100_Filler("Windows has started up.", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.AppSlowDownStartUp:
+            case DiagnosticPerformanceEventId.AppSlowDownStartUp:
                 return new EventID_101_102_103_109_203_Filler("This application took longer than usual to start up, resulting in a performance degradation in the system startup process.", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.DriverSlowDownStartUp:
+            case DiagnosticPerformanceEventId.DriverSlowDownStartUp:
                 return new EventID_101_102_103_109_203_Filler("This driver took longer to initialize, resulting in a performance degradation in the system startup process.", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.ServiceSlowDownStartUp:
+            case DiagnosticPerformanceEventId.ServiceSlowDownStartUp:
                 return new EventID_101_102_103_109_203_Filler("This startup service took longer than expected to start up, resulting in a performance degradation in the system startup process.", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.AppMachinePolicySlowDownStartUp:
+            case DiagnosticPerformanceEventId.AppMachinePolicySlowDownStartUp:
                 return new EventID_107_108_110_Filler("Application of machine policy caused a slow down in the system start up process", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.AppPolicySlowDownStartUp:
+            case DiagnosticPerformanceEventId.AppPolicySlowDownStartUp:
                 return new EventID_107_108_110_Filler("The application of user policy caused a slow down in the system startup process.", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.DeviceInitializationSlowDownStartUp:
+            case DiagnosticPerformanceEventId.DeviceInitializationSlowDownStartUp:
                 return new EventID_101_102_103_109_203_Filler("This device took longer to initialize, resulting in a performance degradation in the system start up process.", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.SessionInitializationSlowDownStartUp:
+            case DiagnosticPerformanceEventId.SessionInitializationSlowDownStartUp:
                 return new EventID_107_108_110_Filler("Session manager initialization caused a slow down in the startup process.", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.WindowsShutDown:
+            case DiagnosticPerformanceEventId.WindowsShutDown:
                 return new EventID_200_Filler("Windows has shutdown.", _log).Filler(eventRecord);
-            case (int)DiagnosticPerformanceEventId.ServiceDelayShutDown:
+            case DiagnosticPerformanceEventId.ServiceDelayShutDown:
                 return new EventID_101_102_103_109_203_Filler("This service caused a delay in the system shutdown process.", _log).Filler(eventRecord);
             default:
                 _log.Error("Failure during the collection of Events from Windows Event Log.").Debug($"Event ID is not valid for Diagnostic Performance: Item ID => {eventRecord.Id}");

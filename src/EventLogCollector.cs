@@ -411,7 +411,7 @@ namespace Torritix.TechHub.Plugins
                 }
                 catch (Exception ex)
                 {
-                    _log.Error($"{nameof(CollectBsodData)}" + " Unable to get BSOD data from BugCheck event log or Kernel-Mode Memory Dump file").Debug(ex);
+                    _log.Error($"{nameof(CollectBsodData)} Unable to get BSOD data from BugCheck event log or Kernel-Mode Memory Dump file").Debug(ex);
                 }
             }
 

@@ -148,9 +148,7 @@ public abstract class EventLogHandler<T> where T : class, IMessage<T>
         // The window is relative to the moment the query is built. Example: a mark 90 seconds ago
         // gives 90000, and events newer than build time can still fall inside it while the query
         // runs.
-        var utcnow = DateTime.UtcNow;
-        var diff = utcnow - highWaterMark;
-        TimeSpan late = (TimeSpan)diff!;
+        TimeSpan late = DateTime.UtcNow - highWaterMark.Value;
 
         // Invariant culture keeps the decimal separator a period in the XPath.
         return string.Format(HighWaterMarkSelectString, GetLocation(filename), late.TotalMilliseconds.ToString(CultureInfo.InvariantCulture), EventIdStr, GetExtendedQueryString());
