@@ -1,4 +1,4 @@
-// The start: does the host's part for the EventLogCollector plug-in with the stand-ins of stubs/.
+// Does the host's part for the EventLogCollector plug-in with the stand-ins of stubs/.
 // Usage: dotnet run --project example -- <Datatype>... [--item <ItemId>] [--resume]
 using DCF.Common;
 using Google.Protobuf;

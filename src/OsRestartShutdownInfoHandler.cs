@@ -65,7 +65,7 @@ namespace Torritix.TechHub.Plugins
                 UserName = eventRecord.Properties[6]?.Value?.ToString()
             };
 
-            // The boot that the boot job saw last counts only when it comes before this event.
+            // The boot that OsBootInfoHandler saved last counts only when it comes before this event.
             var lastBootTime = _dateTimePersistentStore.GetTimeInfo(OsBootInfoHandler.LastBootTimeKey);
             if (lastBootTime != DateTime.MinValue && lastBootTime <= eventTime)
             {

@@ -7,11 +7,11 @@ using Xunit;
 
 namespace EventLogCollectorTests;
 
-/// <summary>The rules that the jobs rest on.</summary>
+/// <summary>The rules that the collections rest on.</summary>
 public class RuleTests : PluginTest
 {
     private static string Hang(string name, double minutesAgo, string provider = "Application Hang", int id = 1002) =>
-        Event(provider, id, Ago(minutesAgo), JobTests.HangData(name));
+        Event(provider, id, Ago(minutesAgo), CollectionTests.HangData(name));
 
     [Fact]
     public void QueryKeepsOnlyTheProviderTheIdsAndTheTimeWindow()
@@ -61,9 +61,9 @@ public class RuleTests : PluginTest
     public void InvalidCrashRecordIsSkippedAndTheOthersKept(string name, string exceptionCode, int propertyCount)
     {
         Write("Application",
-            Event("Application Error", 1000, Ago(10), JobTests.CrashData("a.exe")),
-            Event("Application Error", 1000, Ago(9), JobTests.CrashData(name, exceptionCode, propertyCount)),
-            Event("Application Error", 1000, Ago(8), JobTests.CrashData("b.exe")));
+            Event("Application Error", 1000, Ago(10), CollectionTests.CrashData("a.exe")),
+            Event("Application Error", 1000, Ago(9), CollectionTests.CrashData(name, exceptionCode, propertyCount)),
+            Event("Application Error", 1000, Ago(8), CollectionTests.CrashData("b.exe")));
 
         var items = CollectItems<ApplicationCrashEvent>();
 

@@ -4,8 +4,8 @@ using Xunit;
 
 namespace EventLogCollectorTests;
 
-/// <summary>One test for each job, through the host's calls.</summary>
-public class JobTests : PluginTest
+/// <summary>One test for each collected datatype and for the life cycle, through the host's calls.</summary>
+public class CollectionTests : PluginTest
 {
     internal static string[] CrashData(string name, string exceptionCode = "c0000005", int count = 15) =>
         new[] { name, "1.0.0.0", "5f000000", "ntdll.dll", "10.0.1", "6a000000", exceptionCode, "0x1234", "0x1a2b", "0x1d9a1b2c3d4e5f6", "/missing/app.exe", "/missing/ntdll.dll", "report", "", "" }[..count];
