@@ -171,7 +171,7 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
         /// Passes the input through unchanged and reports whether it is non-null. An empty string
         /// still counts as present, so the Convert calls that follow can throw on it.
         /// </summary>
-        protected static bool GetPropertiesContext<T>(T input, out T output)
+        protected static bool HasValue<T>(T input, out T output)
         {
             output = input;
             return !Equals(output, null);
@@ -198,22 +198,22 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
                 return result;
             }
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[1]?.Value?.ToString(), out var temp))
+            if (HasValue(eventRecord.Properties[1]?.Value?.ToString(), out var startTime))
             {
                 // Convert.ToDateTime parses the text using the current culture, so the result
                 // depends on the machine's locale.
-                result.StartTime = Timestamp.FromDateTime(Convert.ToDateTime(temp).ToUniversalTime());
+                result.StartTime = Timestamp.FromDateTime(Convert.ToDateTime(startTime).ToUniversalTime());
             }
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[5]?.Value?.ToString(), out var temp5))
+            if (HasValue(eventRecord.Properties[5]?.Value?.ToString(), out var durationInMs))
             {
-                result.DurationInMs = Convert.ToUInt64(temp5);
+                result.DurationInMs = Convert.ToUInt64(durationInMs);
             }
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[25]?.Value?.ToString(), out var temp25))
+            if (HasValue(eventRecord.Properties[25]?.Value?.ToString(), out var degradation))
             {
                 // Case-insensitive here, unlike the event 200 filler.
-                result.IsDegradation = temp25.Equals("True", StringComparison.OrdinalIgnoreCase);
+                result.IsDegradation = degradation.Equals("True", StringComparison.OrdinalIgnoreCase);
             }
             
             _log.Debug($"\t IncidentTime: \t {result.StartTime}");
@@ -248,23 +248,23 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
             }
                 
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[0]?.Value?.ToString(), out var temp))
+            if (HasValue(eventRecord.Properties[0]?.Value?.ToString(), out var startTime))
             {
-                result.StartTime = Timestamp.FromDateTime(Convert.ToDateTime(temp).ToUniversalTime());
+                result.StartTime = Timestamp.FromDateTime(Convert.ToDateTime(startTime).ToUniversalTime());
             }
 
             result.DiagnosticsName = eventRecord.Properties[2]?.Value?.ToString();
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[3]?.Value?.ToString(), out var temp3))
+            if (HasValue(eventRecord.Properties[3]?.Value?.ToString(), out var totalTimeInMs))
             {
                 // Convert.ToUInt64 throws on negative or non-numeric text. Nothing here catches
                 // the exception, so it propagates out of ParseEvent.
-                result.TotalTimeInMs = Convert.ToUInt64(temp3);
+                result.TotalTimeInMs = Convert.ToUInt64(totalTimeInMs);
             }
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[4]?.Value?.ToString(), out var temp4))
+            if (HasValue(eventRecord.Properties[4]?.Value?.ToString(), out var degradationTimeInMs))
             {
-                result.DegradationTimeInMs = Convert.ToUInt64(temp4);
+                result.DegradationTimeInMs = Convert.ToUInt64(degradationTimeInMs);
             }
             
             _log.Debug($"\t IncidentTime: \t {result.StartTime}");
@@ -295,22 +295,22 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
                 return result;
             }
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[0]?.Value?.ToString(), out var temp))
+            if (HasValue(eventRecord.Properties[0]?.Value?.ToString(), out var startTime))
             {
-                result.StartTime = Timestamp.FromDateTime(Convert.ToDateTime(temp).ToUniversalTime());
+                result.StartTime = Timestamp.FromDateTime(Convert.ToDateTime(startTime).ToUniversalTime());
             }
 
             result.DiagnosticsName = eventRecord.Properties[2]?.Value?.ToString();
             result.DiagnosticsFriendlyName = eventRecord.Properties[4]?.Value?.ToString();
             result.DiagnosticsVersion = eventRecord.Properties[6]?.Value?.ToString();
-            if (GetPropertiesContext (eventRecord.Properties[7]?.Value?.ToString(), out var temp7))
+            if (HasValue(eventRecord.Properties[7]?.Value?.ToString(), out var totalTimeInMs))
             {
-                result.TotalTimeInMs = Convert.ToUInt64(temp7);
+                result.TotalTimeInMs = Convert.ToUInt64(totalTimeInMs);
             }
             
-            if (GetPropertiesContext(eventRecord.Properties[8]?.Value?.ToString(), out var temp8))
+            if (HasValue(eventRecord.Properties[8]?.Value?.ToString(), out var degradationTimeInMs))
             {
-                result.DegradationTimeInMs = Convert.ToUInt64(temp8);
+                result.DegradationTimeInMs = Convert.ToUInt64(degradationTimeInMs);
             }
 
             _log.Debug($"\t IncidentTime: \t {result.StartTime}");
@@ -343,20 +343,20 @@ public class DiagnosticPerformanceHandler : EventLogHandler<DiagnosticPerformanc
                 return result;
             }
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[1]?.Value?.ToString(), out var temp))
+            if (HasValue(eventRecord.Properties[1]?.Value?.ToString(), out var startTime))
             {
-                result.StartTime = Timestamp.FromDateTime(Convert.ToDateTime(temp).ToUniversalTime());
+                result.StartTime = Timestamp.FromDateTime(Convert.ToDateTime(startTime).ToUniversalTime());
             }
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[3]?.Value?.ToString(), out var temp3))
+            if (HasValue(eventRecord.Properties[3]?.Value?.ToString(), out var durationInMs))
             {
-                result.DurationInMs = Convert.ToUInt64(temp3);
+                result.DurationInMs = Convert.ToUInt64(durationInMs);
             }
 
-            if (GetPropertiesContext<string>(eventRecord.Properties[15]?.Value?.ToString(), out var temp15))
+            if (HasValue(eventRecord.Properties[15]?.Value?.ToString(), out var degradation))
             {
                 // Ordinal, case-sensitive comparison, so "true" yields false.
-                result.IsDegradation = temp15.Equals("True");
+                result.IsDegradation = degradation.Equals("True");
             }
             
             _log.Debug($"\t IncidentTime: \t {result.StartTime}");
